@@ -1,0 +1,318 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+
+
+
+namespace MT4Slave
+{
+    /// <summary>
+    /// One follower connection. A listen thread reads lines from the master. The line "nick" is
+    /// answered with the nickname, and every other line is queued as a signal.
+    /// </summary>
+    public class OneClient
+    {
+        TcpClient client;
+        System.IO.Stream strm;
+        StreamReader rdr;
+        StreamWriter wtr;
+        Thread thrListen;
+
+        public string host = "localhost";
+        public int port = 12987;
+
+        private string nickname = "trader";
+
+        /// <summary>
+        /// This flag keeps both the listen loop and the connection-check loop running. Clearing it
+        /// ends both loops after their current wait or read.
+        /// </summary>
+        private bool thrConn = true;
+
+        public bool working = true;
+
+        /// <summary>
+        /// FIFO queues polled by the strategy. The head item is read with get* and removed with
+        /// delete*.
+        /// </summary>
+        public List<string> signalsList = new List<string>();
+        public List<string> messagesList = new List<string>();
+
+        public OneClient(string host, int port, string nick)
+        {
+            this.host = host;
+            this.port = port;
+            nickname = nick;
+
+        }
+
+        public void startClient()
+        {
+
+            thrListen = new Thread(new ThreadStart(this.mainLoop));
+            thrListen.Start();
+
+
+        }
+
+        /// <summary>
+        /// Clears the run flag first so the listen loop will not reconnect. It then sends "bye" so
+        /// the master can close the socket, which unblocks the pending ReadLine.
+        /// </summary>
+        public void stopClient()
+        {
+            try
+            {
+                thrConn = false;
+                if (wtr != null && client != null)
+                    if (client.Connected)
+                        wtr.WriteLine("bye");
+
+                if (thrListen != null)
+                {
+                    // The listen thread gets up to 5 seconds to exit on its own before it is
+                    // aborted.
+                    thrListen.Join(5000);
+                    if (thrListen.IsAlive)
+                    {
+                        Console.WriteLine("Listen thread has been aborted...");
+                        thrListen.Abort();
+                    }
+                }
+
+                // This message is still queued after the client stops, but it cannot be polled
+                // once deinitialize has removed the client.
+                messagesList.Add("Client " + nickname + " stoped.");
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("problem in stopClient: " + e);
+
+            }
+
+        }
+
+        /// <summary>
+        /// Connects once, then reads until stopped. After a failure it waits 5 seconds and
+        /// reconnects on the same thread, and it retries each time another read fails.
+        /// </summary>
+        public void mainLoop()
+        {
+
+            working = true;
+            thrConn = true;
+            String data;
+            
+            
+            try
+            {
+                Console.WriteLine("Connecting to Master on (" + host + ", port:" + port + ")");
+                messagesList.Add("Connecting to Master on (" + host + ", port:" + port + ") ...");
+                client = new TcpClient(host, port);
+                strm = client.GetStream();
+                rdr = new StreamReader(strm);
+                wtr = new StreamWriter(strm);
+                wtr.AutoFlush = true;
+                if(client.Connected)
+                {
+                    Console.WriteLine("Connected");
+                    messagesList.Add("Connected");
+                    thrConn = true;
+                    // The checker thread starts only after the first successful connect.
+                    // Reconnects reuse that same thread.
+                    Thread thrConnCheck = new Thread(new ThreadStart(checkConnectionLoop));
+                    thrConnCheck.Start();
+                }else
+                    thrConn=false;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+                messagesList.Add("Problem in connection. Run again.");
+                // A failed first connect skips the loop entirely, so there is no automatic retry.
+                // The caller has to initialize again.
+                thrConn = false;
+            }
+
+
+            while (thrConn)
+            {
+                try
+                {
+
+                    data = rdr.ReadLine();
+                    // ReadLine returns null when the peer closes the stream. Calling Equals on
+                    // that null throws, and the catch block then goes into the reconnect path.
+                    if (data.Equals("nick"))
+                    {
+                        wtr.WriteLine(nickname);
+
+                    }
+                    else
+                    {
+                        signalsList.Add(data);
+
+                    }
+
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Problem with Server connection: " + e.Message);
+                    messagesList.Add("Problem with Server connection.");
+                    try
+                    {
+                        rdr.Close();
+                        wtr.Close();
+                        client.Close();
+                        // Skipping the reconnect when stopped lets stopClient end the loop.
+                        // Otherwise the loop keeps retrying every 5 seconds for as long as the
+                        // flag stays set.
+                        if (thrConn)
+                        {
+                            Thread.Sleep(5000);
+                            Console.WriteLine("Try to recconnect...");
+                            messagesList.Add("Try to recconnect...");
+                            client = new TcpClient(host, port);
+                            strm = client.GetStream();
+                            rdr = new StreamReader(strm);
+                            wtr = new StreamWriter(strm);
+                            wtr.AutoFlush = true;
+                            Console.WriteLine("Reconnected");
+                            messagesList.Add("Reconnected");
+
+                        }
+                    }
+                    catch (Exception ee)
+                    {
+                        Console.WriteLine("Reconnection failed:  " + ee.Message);
+                        messagesList.Add("Reconnection failed");
+
+                    }
+
+                }
+
+            }//while
+            
+            messagesList.Add("Connection failed. Try again.");
+            
+
+        }//mainLoop
+
+        /// <summary>
+        /// Every 14 seconds, as two 7-second sleeps, it sends a zero-byte probe and a keepalive
+        /// line. A write error on a dead socket then surfaces in the listen loop's read.
+        /// </summary>
+        private void checkConnectionLoop()
+        {
+
+
+            while (thrConn)
+            {
+
+                Thread.Sleep(7000);
+                
+                if(client!=null)
+                {
+                    Boolean blockingState = client.Client.Blocking;
+                    try
+                    {
+                        byte[] tmp = new byte[1];
+
+                        // Non-blocking mode makes the probe fail at once instead of hanging. The
+                        // original blocking mode is restored in the finally block.
+                        client.Client.Blocking = false;
+                        client.Client.Send(tmp, 0, SocketFlags.None);
+                        wtr.WriteLine("tttfxa");
+                        
+                    }
+                    catch (SocketException e)
+                    {
+                        // 10035 == WSAEWOULDBLOCK
+                        if (e.NativeErrorCode.Equals(10035))
+                            Console.WriteLine("Still Connected, but the Send would block");
+                        else
+                        {
+                            Console.WriteLine("Disconnected: error code {0}!", e.NativeErrorCode);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Exception in check "+e.Message);
+                    }
+                    finally
+                    {
+                        try
+                        {
+                            client.Client.Blocking = blockingState;
+                        }catch(Exception e)
+                        {
+                            Console.WriteLine("Exception in check 2: " + e.Message);
+                        }
+                    }
+                }else
+                {
+                    Console.WriteLine("client = null");
+                }
+
+                Thread.Sleep(7000);
+
+
+            }
+
+
+
+        }
+
+
+        public bool isSignal()
+        {
+            // Only a read of Count, without a lock, while the listen thread adds items.
+            return signalsList.Count > 0;
+        }
+
+        public string getSignal()
+        {
+            if (signalsList.Count > 0)
+            {
+                return signalsList[0];
+
+            }
+            else return "";
+        }
+
+        public void deleteSignal()
+        {
+            if (signalsList.Count > 0)
+            {
+                signalsList.RemoveAt(0);
+            }
+        }
+
+        public bool isMessages()
+        {
+            return messagesList.Count > 0;
+        }
+
+        public string getMessages()
+        {
+            if (messagesList.Count > 0)
+            {
+                return messagesList[0];
+            }
+            else return "";
+        }
+
+        public void deleteMessages()
+        {
+            if (messagesList.Count > 0)
+            {
+                messagesList.RemoveAt(0);
+            }
+        }
+
+    }//OneClient
+
+}//namespace
