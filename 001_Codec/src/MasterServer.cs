@@ -43,8 +43,8 @@ namespace Codec
 
                 //wystartowanie watku servera do przyjmowania polaczen
                 Thread serverThread = new Thread(serverService);
-                serverThread.Start();
                 log.Add("Master started on port: " + port);
+                serverThread.Start();
 
             }
             catch (Exception e)
