@@ -49,6 +49,28 @@ namespace MT4.Tests
         }
 
         [Fact]
+        public void Signals_ArrivingWhileTheEaPolls_AllKeptInOrder()
+        {
+            TcpListener master = new TcpListener(IPAddress.Loopback, 13018);
+            master.Start();
+            Call("MT4Slave initialize localhost 13018 bob");
+            using (TcpClient slave = master.AcceptTcpClient())
+            {
+                // the listen thread queues a burst of signals while the EA reads and deletes them
+                StreamWriter writer = new StreamWriter(slave.GetStream()) { AutoFlush = true };
+                Task.Run(() => { for (int i = 0; i < 50000; i++) writer.WriteLine("BUY " + i); });
+                for (int i = 0; i < 50000; i++)
+                {
+                    WaitFor(() => Call("MT4Slave isSignal bob13018") == "True");
+                    Assert.Equal("BUY " + i, Call("MT4Slave getSignal bob13018"));
+                    Call("MT4Slave deleteSignal bob13018");
+                }
+                Assert.Empty(TakeBoxes());
+            }
+            master.Stop();
+        }
+
+        [Fact]
         public void Messages_TellConnectionState_PeekThenDelete()
         {
             AcceptLicense();
@@ -78,11 +100,16 @@ namespace MT4.Tests
             {
                 slave.ReceiveTimeout = 16000;
                 StreamReader reader = new StreamReader(slave.GetStream());
-                new StreamWriter(slave.GetStream()) { AutoFlush = true }.WriteLine("nick");
+                StreamWriter writer = new StreamWriter(slave.GetStream()) { AutoFlush = true };
+                writer.WriteLine("nick");
                 Assert.Equal("bob", reader.ReadLine());
                 Assert.Equal("tttfxa", reader.ReadLine());
-                Call("MT4Slave deinitialize bob 13015");
+                Task deinitialize = Task.Run(() => Call("MT4Slave deinitialize bob 13015"));
                 Assert.Equal("bye", reader.ReadLine());
+                // a signal that comes after "bye" ends the listen loop; the slave closes its socket all the same
+                writer.WriteLine("BUY EURUSD 0.10");
+                Assert.Null(reader.ReadLine());
+                Assert.True(deinitialize.Wait(5000));
             }
             master.Stop();
         }

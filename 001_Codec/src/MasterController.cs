@@ -40,7 +40,7 @@ namespace Codec
                     }
 
                     MasterServer rPort = new MasterServer(port);
-                    servers.Add(port, rPort);
+                    lock (servers) servers.Add(port, rPort);
                     rPort.Start();
                     return 1;
                 }
@@ -59,10 +59,13 @@ namespace Codec
         {
             try
             {
-                if (servers.ContainsKey(port))
+                lock (servers)
                 {
-                    servers[port].Stop();
-                    servers.Remove(port);
+                    if (servers.ContainsKey(port))
+                    {
+                        servers[port].Stop();
+                        servers.Remove(port);
+                    }
                 }
 
             }
@@ -75,10 +78,13 @@ namespace Codec
         {
             try
             {
-                if (servers.ContainsKey(port))
+                lock (servers)
                 {
-                    servers[port].Broadcast(msg);
-                    return;
+                    if (servers.ContainsKey(port))
+                    {
+                        servers[port].Broadcast(msg);
+                        return;
+                    }
                 }
             }
             catch (Exception ex) { MessageBox.Show("sendToClients problem : " + ex); }
@@ -89,9 +95,12 @@ namespace Codec
         {
             try
             {
-                if (servers.ContainsKey(port))
+                lock (servers)
                 {
-                    return servers[port].HasPendingLogs();
+                    if (servers.ContainsKey(port))
+                    {
+                        return servers[port].HasPendingLogs();
+                    }
                 }
 
             }
@@ -108,9 +117,12 @@ namespace Codec
             String msg = "";
             try
             {
-                if (servers.ContainsKey(port))
+                lock (servers)
                 {
-                    msg = servers[port].PeekLog();
+                    if (servers.ContainsKey(port))
+                    {
+                        msg = servers[port].PeekLog();
+                    }
                 }
 
             }
@@ -124,9 +136,12 @@ namespace Codec
         {
             try
             {
-                if (servers.ContainsKey(port))
+                lock (servers)
                 {
-                    servers[port].DequeueLog();
+                    if (servers.ContainsKey(port))
+                    {
+                        servers[port].DequeueLog();
+                    }
                 }
 
             }

@@ -43,7 +43,7 @@ namespace Codec
 
                 //wystartowanie watku servera do przyjmowania polaczen
                 Thread serverThread = new Thread(serverService);
-                log.Add("Master started on port: " + port);
+                lock (log) log.Add("Master started on port: " + port);
                 serverThread.Start();
 
             }
@@ -65,10 +65,10 @@ namespace Codec
             {
                 try
                 {
-                    log.Add("Waiting for slave ... ");
+                    lock (log) log.Add("Waiting for slave ... ");
                     //oczekiwanie na połączenie klienta - synchroniczna
                     TcpClient clientSocket = server.AcceptTcpClient();
-                    log.Add("There is slave!!!");
+                    lock (log) log.Add("There is slave!!!");
                     //tworzenie nowego klienta, ale bez rejestracji na liście 
 
                     SlaveClient clientClass = new SlaveClient(clientSocket, this);
@@ -145,21 +145,28 @@ namespace Codec
         
         public bool HasPendingLogs()
         {
-            return log.Count > 0;
+            lock (log)
+                return log.Count > 0;
         }
         public string PeekLog()
         {
-            if (log.Count > 0)
+            lock (log)
             {
-                return (log[0]);
+                if (log.Count > 0)
+                {
+                    return (log[0]);
+                }
+                return "";
             }
-            return "";
         }
         public void DequeueLog()
         {
-            if (log.Count > 0)
+            lock (log)
             {
-                log.RemoveAt(0);
+                if (log.Count > 0)
+                {
+                    log.RemoveAt(0);
+                }
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Codec
@@ -71,10 +72,10 @@ namespace Codec
 
                 orginalNick = tt;
                 //rejestracja client
-                nick = orginalNick + "_" + (server.slaveCounter++);
+                nick = orginalNick + "_" + (Interlocked.Increment(ref server.slaveCounter) - 1);
 
                 server.AddClient(this);
-                server.log.Add("Slave: " + orginalNick + " logged as " + nick);
+                lock (server.log) server.log.Add("Slave: " + orginalNick + " logged as " + nick);
                 //ustawienie flagi pracy clienta - jak prawda to dodajemy do listy (clients) 
                 isWork = true;
             }
@@ -111,14 +112,14 @@ namespace Codec
                             }
                             catch (Exception ex)
                             {
-                                server.log.Add("disconnect with: " + nick);
+                                lock (server.log) server.log.Add("disconnect with: " + nick);
                                 server.RemoveClient(this);
                                 Disconnect();
                                 break;
                             }
                             if (response == null || response.Equals("bye"))
                             {
-                                server.log.Add("Slave: " + nick + " disconnected");
+                                lock (server.log) server.log.Add("Slave: " + nick + " disconnected");
 
 
                                 server.RemoveClient(this);
@@ -132,6 +133,7 @@ namespace Codec
                     {
                         //odesłanie komunikatu do clienta, że nie został zarejestrowany
                         sw.WriteLine("Slave not Registered in Master");
+                        Disconnect();
                     }
 
 

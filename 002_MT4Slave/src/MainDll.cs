@@ -17,7 +17,7 @@ namespace MT4Slave
     {
         /// <summary>
         /// Keyed by nick + port; the poll functions expect the caller to pass that same
-        /// concatenated key. Lookups here are done without taking the lock.
+        /// concatenated key. Lookups take the same lock as initialize and deinitialize.
         /// </summary>
         public static Dictionary<String, OneClient> clientsList = new Dictionary<String, OneClient>();
 
@@ -44,7 +44,8 @@ namespace MT4Slave
 						clientsList.Add(nick + port, oneClient);
 						// Starting inside the lock means the client is registered before its
 						// thread begins queuing messages.
-						oneClient.startClient();
+						try { oneClient.startClient(); }
+						catch { clientsList.Remove(nick + port); throw; }
 					}
 					return 1;
 				}
@@ -66,9 +67,12 @@ namespace MT4Slave
         {
             try
             {
-                if (clientsList.ContainsKey(key))
+                lock (clientsList)
                 {
-                    return clientsList[key].isSignal();
+                    if (clientsList.ContainsKey(key))
+                    {
+                        return clientsList[key].isSignal();
+                    }
                 }
 
             }
@@ -90,9 +94,12 @@ namespace MT4Slave
 			string text = "";
 			try
 			{
-				if (clientsList.ContainsKey(key))
+				lock (clientsList)
 				{
-					text = clientsList[key].getSignal();
+					if (clientsList.ContainsKey(key))
+					{
+						text = clientsList[key].getSignal();
+					}
 				}
 			}
 			catch (Exception ex)
@@ -111,9 +118,12 @@ namespace MT4Slave
         {
             try
             {
-                if (clientsList.ContainsKey(key))
+                lock (clientsList)
                 {
-                    clientsList[key].deleteSignal();
+                    if (clientsList.ContainsKey(key))
+                    {
+                        clientsList[key].deleteSignal();
+                    }
                 }
             }
             catch (Exception ex)
@@ -130,9 +140,12 @@ namespace MT4Slave
         {
             try
             {
-                if (clientsList.ContainsKey(key))
+                lock (clientsList)
                 {
-                    return clientsList[key].isMessages();
+                    if (clientsList.ContainsKey(key))
+                    {
+                        return clientsList[key].isMessages();
+                    }
                 }
 
             }
@@ -150,9 +163,12 @@ namespace MT4Slave
 			string text = "";
 			try
 			{
-				if (clientsList.ContainsKey(key))
+				lock (clientsList)
 				{
-					text = clientsList[key].getMessages();
+					if (clientsList.ContainsKey(key))
+					{
+						text = clientsList[key].getMessages();
+					}
 				}
 			}
 			catch (Exception ex)
@@ -167,9 +183,12 @@ namespace MT4Slave
         {
             try
             {
-                if (clientsList.ContainsKey(key))
+                lock (clientsList)
                 {
-                    clientsList[key].deleteMessages();
+                    if (clientsList.ContainsKey(key))
+                    {
+                        clientsList[key].deleteMessages();
+                    }
                 }
             }
             catch (Exception ex)

@@ -69,7 +69,7 @@ namespace MT4Slave
                 thrConn = false;
                 if (wtr != null && client != null)
                     if (client.Connected)
-                        wtr.WriteLine("bye");
+                        lock (wtr) wtr.WriteLine("bye");
 
                 if (thrListen != null)
                 {
@@ -82,10 +82,12 @@ namespace MT4Slave
                         thrListen.Abort();
                     }
                 }
+                // A loop that ended on a signal line, or was aborted, has not closed the socket.
+                if (client != null) client.Close();
 
                 // This message is still queued after the client stops, but it cannot be polled
                 // once deinitialize has removed the client.
-                messagesList.Add("Client " + nickname + " stoped.");
+                lock (messagesList) messagesList.Add("Client " + nickname + " stoped.");
             }
             catch (Exception e)
             {
@@ -110,7 +112,7 @@ namespace MT4Slave
             try
             {
                 Console.WriteLine("Connecting to Master on (" + host + ", port:" + port + ")");
-                messagesList.Add("Connecting to Master on (" + host + ", port:" + port + ") ...");
+                lock (messagesList) messagesList.Add("Connecting to Master on (" + host + ", port:" + port + ") ...");
                 client = new TcpClient(host, port);
                 strm = client.GetStream();
                 rdr = new StreamReader(strm);
@@ -119,7 +121,7 @@ namespace MT4Slave
                 if(client.Connected)
                 {
                     Console.WriteLine("Connected");
-                    messagesList.Add("Connected");
+                    lock (messagesList) messagesList.Add("Connected");
                     thrConn = true;
                     // The checker thread starts only after the first successful connect.
                     // Reconnects reuse that same thread.
@@ -131,7 +133,7 @@ namespace MT4Slave
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                messagesList.Add("Problem in connection. Run again.");
+                lock (messagesList) messagesList.Add("Problem in connection. Run again.");
                 // A failed first connect skips the loop entirely, so there is no automatic retry.
                 // The caller has to initialize again.
                 thrConn = false;
@@ -148,12 +150,12 @@ namespace MT4Slave
                     // that null throws, and the catch block then goes into the reconnect path.
                     if (data.Equals("nick"))
                     {
-                        wtr.WriteLine(nickname);
+                        lock (wtr) wtr.WriteLine(nickname);
 
                     }
                     else
                     {
-                        signalsList.Add(data);
+                        lock (signalsList) signalsList.Add(data);
 
                     }
 
@@ -161,7 +163,7 @@ namespace MT4Slave
                 catch (Exception e)
                 {
                     Console.WriteLine("Problem with Server connection: " + e.Message);
-                    messagesList.Add("Problem with Server connection.");
+                    lock (messagesList) messagesList.Add("Problem with Server connection.");
                     try
                     {
                         rdr.Close();
@@ -174,21 +176,21 @@ namespace MT4Slave
                         {
                             Thread.Sleep(5000);
                             Console.WriteLine("Try to recconnect...");
-                            messagesList.Add("Try to recconnect...");
+                            lock (messagesList) messagesList.Add("Try to recconnect...");
                             client = new TcpClient(host, port);
                             strm = client.GetStream();
                             rdr = new StreamReader(strm);
                             wtr = new StreamWriter(strm);
                             wtr.AutoFlush = true;
                             Console.WriteLine("Reconnected");
-                            messagesList.Add("Reconnected");
+                            lock (messagesList) messagesList.Add("Reconnected");
 
                         }
                     }
                     catch (Exception ee)
                     {
                         Console.WriteLine("Reconnection failed:  " + ee.Message);
-                        messagesList.Add("Reconnection failed");
+                        lock (messagesList) messagesList.Add("Reconnection failed");
 
                     }
 
@@ -196,7 +198,7 @@ namespace MT4Slave
 
             }//while
             
-            messagesList.Add("Connection failed. Try again.");
+            lock (messagesList) messagesList.Add("Connection failed. Try again.");
             
 
         }//mainLoop
@@ -225,7 +227,7 @@ namespace MT4Slave
                         // original blocking mode is restored in the finally block.
                         client.Client.Blocking = false;
                         client.Client.Send(tmp, 0, SocketFlags.None);
-                        wtr.WriteLine("tttfxa");
+                        lock (wtr) wtr.WriteLine("tttfxa");
                         
                     }
                     catch (SocketException e)
@@ -269,47 +271,61 @@ namespace MT4Slave
 
         public bool isSignal()
         {
-            // Only a read of Count, without a lock, while the listen thread adds items.
-            return signalsList.Count > 0;
+            // The listen thread adds items meanwhile, under the same lock.
+            lock (signalsList)
+                return signalsList.Count > 0;
         }
 
         public string getSignal()
         {
-            if (signalsList.Count > 0)
+            lock (signalsList)
             {
-                return signalsList[0];
+                if (signalsList.Count > 0)
+                {
+                    return signalsList[0];
 
+                }
+                else return "";
             }
-            else return "";
         }
 
         public void deleteSignal()
         {
-            if (signalsList.Count > 0)
+            lock (signalsList)
             {
-                signalsList.RemoveAt(0);
+                if (signalsList.Count > 0)
+                {
+                    signalsList.RemoveAt(0);
+                }
             }
         }
 
         public bool isMessages()
         {
-            return messagesList.Count > 0;
+            lock (messagesList)
+                return messagesList.Count > 0;
         }
 
         public string getMessages()
         {
-            if (messagesList.Count > 0)
+            lock (messagesList)
             {
-                return messagesList[0];
+                if (messagesList.Count > 0)
+                {
+                    return messagesList[0];
+                }
+                else return "";
             }
-            else return "";
         }
 
         public void deleteMessages()
         {
-            if (messagesList.Count > 0)
+            lock (messagesList)
             {
-                messagesList.RemoveAt(0);
+                if (messagesList.Count > 0)
+                {
+                    messagesList.RemoveAt(0);
+                }
             }
         }
 
