@@ -39,9 +39,9 @@ namespace Codec
                         return -1;
                     }
 
-                    MasterServer rPort = new MasterServer(port);
-                    lock (servers) servers.Add(port, rPort);
-                    rPort.Start();
+                    MasterServer server = new MasterServer(port);
+                    lock (servers) servers.Add(port, server);
+                    server.Start();
                     return 1;
                 }
             }

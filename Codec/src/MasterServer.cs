@@ -13,7 +13,7 @@ namespace Codec
         TcpListener server;
 
         // lista (lub hashset?) połączonych slave (KLient)
-        List<SlaveClient> clientsC = null;
+        List<SlaveClient> slaves = null;
 
         public int port = 111111;
         bool serverThreadStart = true;
@@ -25,7 +25,7 @@ namespace Codec
         {
             this.port = port;
             slaveCounter = 0;
-            clientsC = new List<SlaveClient>(); //konieczne podobno przy rozdziale!
+            slaves = new List<SlaveClient>(); //konieczne podobno przy rozdziale!
         }
 
         //start servera
@@ -71,10 +71,10 @@ namespace Codec
                     lock (log) log.Add("There is slave!!!");
                     //tworzenie nowego klienta, ale bez rejestracji na liście 
 
-                    SlaveClient clientClass = new SlaveClient(clientSocket, this);
+                    SlaveClient slaveClient = new SlaveClient(clientSocket, this);
 
                     //tworzenie nowego wątka komunikacji servera z clientem
-                    Thread clientThread = new Thread(clientClass.Run);
+                    Thread clientThread = new Thread(slaveClient.Run);
                     clientThread.Start();
 
                 }
@@ -97,9 +97,9 @@ namespace Codec
             server.Stop();
 
             SlaveClient[] clients;
-            lock (clientsC)
+            lock (slaves)
             {
-                clients = clientsC.ToArray();
+                clients = slaves.ToArray();
             }
 
             //zamykamy klientow
@@ -113,9 +113,9 @@ namespace Codec
         //sendToClients - wszyscy klienci
         public void Broadcast(string message)
         {
-            lock (clientsC)
+            lock (slaves)
             {
-                foreach (SlaveClient client in clientsC)
+                foreach (SlaveClient client in slaves)
                 {
                     client.SendLine(message);
                 }
@@ -126,9 +126,9 @@ namespace Codec
         //rejestrowanie client po prawidlowym nicku
         public void AddClient(SlaveClient client)
         {
-            lock (clientsC)
+            lock (slaves)
             {
-                clientsC.Add(client);
+                slaves.Add(client);
             }
         }
 
@@ -136,9 +136,9 @@ namespace Codec
         //wyrejestrowanie slave z master
         public void RemoveClient(SlaveClient client)
         {
-            lock (clientsC)
+            lock (slaves)
             {
-                clientsC.Remove(client);
+                slaves.Remove(client);
             }
         }
 

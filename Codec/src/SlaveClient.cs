@@ -17,7 +17,7 @@ namespace Codec
         //master, w ktorym rejestrujemy client (slave)
         MasterServer server = null;
 
-        string orginalNick = null;
+        string originalNick = null;
         string nick = "";
 
         bool isWork = false;
@@ -65,17 +65,17 @@ namespace Codec
             {
                 //pierwsza wiadomość od klienta
                 sw.WriteLine("nick");
-                string tt = sr.ReadLine();
+                string line = sr.ReadLine();
 
-                while (tt.Equals("tttfxa"))
-                      tt = sr.ReadLine();
+                while (line.Equals("tttfxa"))
+                      line = sr.ReadLine();
 
-                orginalNick = tt;
+                originalNick = line;
                 //rejestracja client
-                nick = orginalNick + "_" + (Interlocked.Increment(ref server.slaveCounter) - 1);
+                nick = originalNick + "_" + (Interlocked.Increment(ref server.slaveCounter) - 1);
 
                 server.AddClient(this);
-                lock (server.log) server.log.Add("Slave: " + orginalNick + " logged as " + nick);
+                lock (server.log) server.log.Add("Slave: " + originalNick + " logged as " + nick);
                 //ustawienie flagi pracy clienta - jak prawda to dodajemy do listy (clients) 
                 isWork = true;
             }

@@ -30,7 +30,7 @@ namespace MT4Slave
         /// This flag keeps both the listen loop and the connection-check loop running. Clearing it
         /// ends both loops after their current wait or read.
         /// </summary>
-        private bool thrConn = true;
+        private bool keepConnected = true;
 
         public bool working = true;
 
@@ -66,7 +66,7 @@ namespace MT4Slave
         {
             try
             {
-                thrConn = false;
+                keepConnected = false;
                 if (wtr != null && client != null)
                     if (client.Connected)
                         lock (wtr) wtr.WriteLine("bye");
@@ -105,7 +105,7 @@ namespace MT4Slave
         {
 
             working = true;
-            thrConn = true;
+            keepConnected = true;
             String data;
             
             
@@ -122,13 +122,13 @@ namespace MT4Slave
                 {
                     Console.WriteLine("Connected");
                     lock (messagesList) messagesList.Add("Connected");
-                    thrConn = true;
+                    keepConnected = true;
                     // The checker thread starts only after the first successful connect.
                     // Reconnects reuse that same thread.
                     Thread thrConnCheck = new Thread(new ThreadStart(checkConnectionLoop));
                     thrConnCheck.Start();
                 }else
-                    thrConn=false;
+                    keepConnected=false;
             }
             catch (Exception ex)
             {
@@ -136,11 +136,11 @@ namespace MT4Slave
                 lock (messagesList) messagesList.Add("Problem in connection. Run again.");
                 // A failed first connect skips the loop entirely, so there is no automatic retry.
                 // The caller has to initialize again.
-                thrConn = false;
+                keepConnected = false;
             }
 
 
-            while (thrConn)
+            while (keepConnected)
             {
                 try
                 {
@@ -172,7 +172,7 @@ namespace MT4Slave
                         // Skipping the reconnect when stopped lets stopClient end the loop.
                         // Otherwise the loop keeps retrying every 5 seconds for as long as the
                         // flag stays set.
-                        if (thrConn)
+                        if (keepConnected)
                         {
                             Thread.Sleep(5000);
                             Console.WriteLine("Try to recconnect...");
@@ -211,7 +211,7 @@ namespace MT4Slave
         {
 
 
-            while (thrConn)
+            while (keepConnected)
             {
 
                 Thread.Sleep(7000);
@@ -221,12 +221,12 @@ namespace MT4Slave
                     Boolean blockingState = client.Client.Blocking;
                     try
                     {
-                        byte[] tmp = new byte[1];
+                        byte[] probe = new byte[1];
 
                         // Non-blocking mode makes the probe fail at once instead of hanging. The
                         // original blocking mode is restored in the finally block.
                         client.Client.Blocking = false;
-                        client.Client.Send(tmp, 0, SocketFlags.None);
+                        client.Client.Send(probe, 0, SocketFlags.None);
                         lock (wtr) wtr.WriteLine("tttfxa");
                         
                     }
