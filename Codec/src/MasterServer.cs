@@ -33,9 +33,8 @@ namespace Codec
         {
             try
             {
-                IPAddress ip = IPAddress.Any;
                 //tworzenie serwera na porcie port
-                server = new TcpListener(ip, port);
+                server = new TcpListener(IPAddress.Any, port);
 
                 //wystartowanie serwera
                 server.Start();

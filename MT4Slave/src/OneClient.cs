@@ -232,8 +232,7 @@ namespace MT4Slave
                     }
                     catch (SocketException e)
                     {
-                        // 10035 == WSAEWOULDBLOCK
-                        if (e.NativeErrorCode.Equals(10035))
+                        if (e.SocketErrorCode == SocketError.WouldBlock)
                             Console.WriteLine("Still Connected, but the Send would block");
                         else
                         {
